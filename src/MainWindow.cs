@@ -234,9 +234,9 @@ public partial class MainWindow : Window {
     }
     if (action == "list" && body.TryGetProperty("path", out var path))
       Post(new { type = "folderChildren", path = path.GetString() ?? "", children = folderStore.Children(path.GetString() ?? "") });
-    // Only paths that exist as files are queued.
-    if (action == "open" && body.TryGetProperty("path", out var filePath) && File.Exists(filePath.GetString())) {
-      pendingFiles.Add(filePath.GetString()!);
+    // Only existing files inside an added folder are queued.
+    if (action == "open" && body.TryGetProperty("path", out var filePath) && folderStore.AuthorizedFile(filePath.GetString() ?? "") is { } authorized) {
+      pendingFiles.Add(authorized);
       await DeliverPendingFilesAsync();
     }
   }

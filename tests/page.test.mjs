@@ -239,3 +239,26 @@ test('the language choice relabels the page and is posted; native toasts show as
   await reply(page, { type: 'toast', message: 'Olá' });
   assert.equal(await toast(page), 'Olá');
 });
+
+test('the folder panel draws the roots, lists a folder and opens a file as a note', async () => {
+  const page = await open();
+  const entry = (path, isDirectory) => ({ name: path.split('\\').at(-1), path, isDirectory, extension: isDirectory ? '' : 'md' });
+  const folderButton = name => page.locator('#folderTree').getByText(name, { exact: true });
+  await call(page, 'rastroToggleFolderExplorer');
+  await reply(page, { type: 'folderRoots', roots: [entry('C:\\Proj', true)] });
+  await page.click('#addFolderButton');
+  await folderButton('Proj').click();
+  await reply(page, { type: 'folderChildren', path: 'C:\\Proj', children: [entry('C:\\Proj\\docs', true), entry('C:\\Proj\\a.md', false)] });
+  assert.deepEqual(await page.locator('#folderTree li li').allTextContents(), ['docs', 'a.md']);
+  await folderButton('a.md').click();
+  assert.deepEqual(await posts(page, 'rastroFolders'), [{ action: 'load' }, { action: 'add' }, { action: 'list', path: 'C:\\Proj' }, { action: 'open', path: 'C:\\Proj\\a.md' }]);
+  await reply(page, { type: 'openFiles', files: [{ name: 'a.md', path: 'C:\\Proj\\a.md', content: 'Oi', format: 'markdown', byteCount: 2 }] });
+  assert.deepEqual([await tabs(page), await editorText(page)], [['Nova nota', 'a.md'], 'Oi']);
+  await folderButton('Proj').click();
+  assert.equal(await page.locator('#folderTree li li').count(), 0);
+  await call(page, 'rastroToggleFolderExplorer');
+  assert.equal(await page.isVisible('#folderPanel'), false);
+  await call(page, 'rastroAddProjectFolder');
+  assert.equal(await page.isVisible('#folderPanel'), true);
+  assert.deepEqual((await posts(page, 'rastroFolders')).at(-1), { action: 'add' });
+});

@@ -3,7 +3,7 @@
 (() => {
   const labels = {
     pt: {
-      newNote: 'Nova nota', export: 'Exportar', copy: 'Copiar', copied: 'Texto copiado',
+      newNote: 'Nova nota', export: 'Exportar', copy: 'Copiar', copied: 'Texto copiado', addFolder: 'Adicionar pasta',
       find: 'Localizar', replaceWith: 'Substituir por', next: 'Próximo', replace: 'Substituir', replaceAll: 'Substituir tudo',
       close: 'Fechar', noMatch: 'Nenhum resultado encontrado.', saveFailed: 'Não foi possível salvar as notas.',
       noClosedTab: 'Nenhuma aba fechada para reabrir.', allTabs: 'Todas as abas', history: 'Histórico',
@@ -12,7 +12,7 @@
       altKey: 'Com a letra sublinhada de um menu, abre esse menu', website: 'Site do Rastro'
     },
     en: {
-      newNote: 'New note', export: 'Export', copy: 'Copy', copied: 'Text copied',
+      newNote: 'New note', export: 'Export', copy: 'Copy', copied: 'Text copied', addFolder: 'Add folder',
       find: 'Find', replaceWith: 'Replace with', next: 'Next', replace: 'Replace', replaceAll: 'Replace all',
       close: 'Close', noMatch: 'No match found.', saveFailed: 'The notes could not be saved.',
       noClosedTab: 'No closed tab to reopen.', allTabs: 'All tabs', history: 'History',
@@ -21,7 +21,7 @@
       altKey: 'With the underlined letter of a menu, opens that menu', website: 'Rastro website'
     },
     es: {
-      newNote: 'Nueva nota', export: 'Exportar', copy: 'Copiar', copied: 'Texto copiado',
+      newNote: 'Nueva nota', export: 'Exportar', copy: 'Copiar', copied: 'Texto copiado', addFolder: 'Añadir carpeta',
       find: 'Buscar', replaceWith: 'Reemplazar con', next: 'Siguiente', replace: 'Reemplazar', replaceAll: 'Reemplazar todo',
       close: 'Cerrar', noMatch: 'No se encontró ningún resultado.', saveFailed: 'No se pudieron guardar las notas.',
       noClosedTab: 'No hay pestañas cerradas para reabrir.', allTabs: 'Todas las pestañas', history: 'Historial',
@@ -248,6 +248,36 @@
   window.rastroOpenShortcutGuide = () => showPanel(t('shortcuts'),
     element('dl', {}, ...shortcuts.flatMap(([keys, label]) => [element('dt', { textContent: keys }), element('dd', { textContent: t(label) })])),
     element('a', { href: window.__RASTRO_PUBLIC_URL__, target: '_blank', textContent: t('website') }));
+
+  // The folder panel: the native side lists only the added folders and what lies inside them.
+  const folderPanel = $('#folderPanel');
+  window.rastroToggleFolderExplorer = () => {
+    folderPanel.hidden = !folderPanel.hidden;
+    if (!folderPanel.hidden) post('rastroFolders', { action: 'load' });
+  };
+  window.rastroAddProjectFolder = () => {
+    folderPanel.hidden = false;
+    post('rastroFolders', { action: 'add' });
+  };
+  $('#addFolderButton').onclick = window.rastroAddProjectFolder;
+  // A click on a folder lists its children under it, or folds them again; a click on a file opens it.
+  const entryList = entries => element('ul', {}, ...entries.map(entry => {
+    const item = element('li', {}, element('button', { className: entry.isDirectory ? 'folder' : 'file', textContent: entry.name, title: entry.path }));
+    item.dataset.path = entry.path;
+    item.firstChild.onclick = () => {
+      if (!entry.isDirectory) post('rastroFolders', { action: 'open', path: entry.path });
+      else if (item.classList.toggle('open')) post('rastroFolders', { action: 'list', path: entry.path });
+      else item.querySelector('ul')?.remove();
+    };
+    return item;
+  }));
+  window.rastroFolderRootsDidUpdate = roots => $('#folderTree').replaceChildren(entryList(roots));
+  window.rastroFolderChildrenDidLoad = (path, children) => {
+    const item = [...document.querySelectorAll('#folderTree li')].find(candidate => candidate.dataset.path === path);
+    if (!item?.classList.contains('open')) return;
+    item.querySelector('ul')?.remove();
+    item.append(entryList(children));
+  };
 
   // Esc closes the open panel, else the find bar.
   document.addEventListener('keydown', event => {
