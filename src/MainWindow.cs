@@ -348,13 +348,16 @@ public partial class MainWindow : Window {
 
   /// <summary>
   /// Print steps run in order: the page prepares, the system print dialog is shown, then the page
-  /// is told to finish.
+  /// is told to finish. ShowPrintUI returns while the dialog is still open, so the finish waits
+  /// until the window is activated again, when the dialog has closed.
   /// </summary>
   private async void Print_Click(object s, RoutedEventArgs e) {
     if (!webReady) return;
     await ExecuteAsync("window.rastroPreparePrint?.()");
+    EventHandler? finish = null;
+    finish = async (_, _) => { Activated -= finish; await ExecuteAsync("window.rastroFinishPrint?.()"); };
+    Activated += finish;
     WebView.CoreWebView2.ShowPrintUI(CoreWebView2PrintDialogKind.System);
-    await ExecuteAsync("window.rastroFinishPrint?.()");
   }
 
   private void Exit_Click(object s, RoutedEventArgs e) => Close();

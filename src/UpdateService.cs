@@ -37,7 +37,8 @@ static class UpdateService
             var file = new FileInfo(destination);
             // A size of zero or less skips this check; the hash check below always runs.
             if (manifest.Size > 0 && file.Length != manifest.Size) throw new InvalidDataException("Tamanho inesperado");
-            var hash = Convert.ToHexString(await SHA256.HashDataAsync(File.OpenRead(destination))).ToLowerInvariant();
+            string hash;
+            await using (var downloaded = File.OpenRead(destination)) hash = Convert.ToHexString(await SHA256.HashDataAsync(downloaded)).ToLowerInvariant();
             if (!hash.Equals(manifest.Sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Assinatura do arquivo inválida");
             // Runs only after both the size and hash checks pass; the app then exits so the
             // installer can replace it.
