@@ -73,14 +73,14 @@ public partial class MainWindow : Window {
     // The state travels as Base64 of its UTF-8 bytes, so any text can sit inside the script
     // literal; the page decodes it with atob and TextDecoder. With no stored state the string is
     // empty, and __RASTRO_NATIVE_STATE__ is never set.
-    var bytes = state is null ? "" : Convert.ToBase64String(Encoding.UTF8.GetBytes(state));
+    var encodedState = state is null ? "" : Convert.ToBase64String(Encoding.UTF8.GetBytes(state));
     var handlers = new[] { "rastroState", "rastroExport", "rastroSaveAs", "rastroClipboard", "rastroLanguage", "rastroFolders" };
     return $$"""
     (() => {
       window.__RASTRO_IS_WINDOWS__ = true;
       window.__RASTRO_PUBLIC_URL__ = {{JsonSerializer.Serialize(PublicUrl)}};
       window.__RASTRO_NATIVE_LANGUAGE__ = {{JsonSerializer.Serialize(language)}};
-      const encodedState = {{JsonSerializer.Serialize(bytes)}};
+      const encodedState = {{JsonSerializer.Serialize(encodedState)}};
       if (encodedState) {
         try { window.__RASTRO_NATIVE_STATE__ = JSON.parse(new TextDecoder().decode(Uint8Array.from(atob(encodedState), c => c.charCodeAt(0)))); } catch {}
       }

@@ -16,7 +16,7 @@ const bootstrap = (language, state) => {
   const values = {
     'JsonSerializer.Serialize(PublicUrl)': publicUrl,
     'JsonSerializer.Serialize(language)': language,
-    'JsonSerializer.Serialize(bytes)': state ? Buffer.from(JSON.stringify(state)).toString('base64') : '',
+    'JsonSerializer.Serialize(encodedState)': state ? Buffer.from(JSON.stringify(state)).toString('base64') : '',
     'JsonSerializer.Serialize(handlers)': handlers
   };
   return template.replace(/\{\{(.*?)\}\}/g, (_, expression) => JSON.stringify(values[expression] ?? assert.fail(expression)));
