@@ -265,7 +265,7 @@ public partial class MainWindow : Window {
     // At most the first 16 KiB are sampled: a 5000-byte file gives a 5000-byte sample, while a 1
     // MB file gives 16384. An empty file gives an empty sample and passes. Any zero byte makes the
     // file count as binary.
-    var sample = new byte[Math.Min(16 * 1024, (int)Math.Min(stream.Length, 16 * 1024))];
+    var sample = new byte[(int)Math.Min(stream.Length, 16 * 1024)];
     var count = await stream.ReadAsync(sample);
     if (sample.Take(count).Any(value => value == 0)) throw new InvalidDataException("O arquivo parece ser binário.");
     // Rewinds after sampling so the reader starts at byte 0. Invalid UTF-8 bytes are replaced
